@@ -884,7 +884,7 @@ namespace MelveDex.Engine.Plugin.Valitor.Switch
         /// </summary>
         /// <param name="receiptData">The receipt data from the response</param>
         /// <returns>The customer and merchant receipt</returns>
-        private List<Receipt> GetReceipts(string receiptData, TransactionType transactionType, bool merchantMandatory, bool customerMandatory)
+        private List<Receipt> GetReceipts(string receiptData, TransactionType transactionType, bool customerMandatory, bool merchantMandatory)
         {
             Logger.Log(LoggingLevel.Information, "GetReceipt: Transactiontype=" + transactionType.ToString());
             List<Receipt> receipts = new List<Receipt>();
@@ -917,8 +917,6 @@ namespace MelveDex.Engine.Plugin.Valitor.Switch
                 {
                     Receipt merchReceipt = new Receipt(ReceiptType.Merchant, merchantMandatory);
                     merchReceipt.Lines.AddRange(lines);
-                    // The mandatory flag comes from whichever argument is passed third, under the
-                    // name merchantMandatory.
                     receipts.Add(merchReceipt);
                 }
                 else

@@ -36,6 +36,8 @@ namespace Tests
             Assert.Equal(AuthorizationStatus.Authorized, response.AuthorizationStatus);
             Assert.Equal(("pos-1", "000042", TransactionType.PURCHASE, TenderType.Visa), (response.TransactionId, response.EFTTransactionId, response.TransactionType, response.TenderType));
             Assert.Equal((1500m, CurrencyCode.ISK), (response.AmountBreakdown.TotalAmount, response.AmountBreakdown.CurrencyCode));
+            Assert.True(response.CustomerReceipt.Mandatory);
+            Assert.False(response.MerchantReceipt.Mandatory);
             // Receipts: split at [X][X], the first the merchant's, with the bold marks stripped.
             Assert.Equal("PURCHASE", response.MerchantReceipt.Lines[0].Line);
             Assert.Equal("Merchant copy", response.MerchantReceipt.Lines.Last().Line);
