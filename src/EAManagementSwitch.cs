@@ -18,15 +18,13 @@ namespace MelveDex.Engine.Plugin.Valitor.Switch
         /// <summary>
         /// The link to the terminal that the transactions go through.
         /// </summary>
-        public readonly DalSwitch dal;
-
-        public DalSwitch Dal => dal;
+        public DalSwitch Dal { get; }
 
         public EAManagementSwitch(string host, int port)
         {
             this.host = host;
             this.port = port;
-            dal = new DalSwitch(host, port);
+            Dal = new DalSwitch(host, port);
         }
 
         /// <summary>

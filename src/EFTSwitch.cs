@@ -121,7 +121,7 @@ namespace MelveDex.Engine.Plugin.Valitor.Switch
                     TransactionCurrency = refundRequest.AmountBreakdown.CurrencyCode
                 }.ToString();
 
-                var response = await eaManagement.dal.ProcessTransactionAsync(rawRequest);
+                var response = await eaManagement.Dal.ProcessTransactionAsync(rawRequest);
 
                 TransactionResponse refundResponse = ProcessRefundResponse(response, refundRequest);
                 if (refundResponse.AuthorizationStatus == AuthorizationStatus.Authorized)
@@ -185,7 +185,7 @@ namespace MelveDex.Engine.Plugin.Valitor.Switch
 
                 // Unlike purchase and refund, a void is not followed by a confirm message. Its
                 // authorization status is whatever TransactionResponse defaults to.
-                var response = await eaManagement.dal.ProcessTransactionAsync(rawRequest);
+                var response = await eaManagement.Dal.ProcessTransactionAsync(rawRequest);
 
                 TransactionResponse transactionResponse = ProcessVoidResponse(response, voidRequest);
 
@@ -236,7 +236,7 @@ namespace MelveDex.Engine.Plugin.Valitor.Switch
 
             try
             {
-                var response = await eaManagement.dal.ProcessTransactionAsync(rawRequest);
+                var response = await eaManagement.Dal.ProcessTransactionAsync(rawRequest);
                 return ProcessLastTransResponse(response);
             }
             catch (EngineException ex)
@@ -269,7 +269,7 @@ namespace MelveDex.Engine.Plugin.Valitor.Switch
             {
                 // Returns the terminal's reply unparsed. Its MsgType is not checked, so an error
                 // reply comes back as ordinary data.
-                return await eaManagement.dal.ProcessTransactionAsync(rawRequest);
+                return await eaManagement.Dal.ProcessTransactionAsync(rawRequest);
             }
             catch (EngineException ex)
             {
@@ -318,7 +318,7 @@ namespace MelveDex.Engine.Plugin.Valitor.Switch
             {
                 string rawRequest = batchRequest.ToString();
 
-                var response = await eaManagement.dal.ProcessTransactionAsync(rawRequest);
+                var response = await eaManagement.Dal.ProcessTransactionAsync(rawRequest);
 
                 ProcessBatchResponse(response);
             }
