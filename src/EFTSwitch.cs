@@ -423,7 +423,7 @@ namespace MelveDex.Engine.Plugin.Valitor.Switch
             }
 
             // Max integer value
-            int maxInt = 2147483647 / 100;
+            int maxInt = int.MaxValue / 100;
             // Integer division makes the limit 21474836, so the largest accepted whole amount is
             // 21474835. Times 100 that is 2147483500, which still fits in Int32.
             if (amount >= maxInt)
