@@ -291,13 +291,12 @@ namespace MelveDex.Engine.Plugin.Valitor.Switch
         {
             // The exception is thrown inside the task, so callers see it when awaiting, as a
             // faulted task, and never as a synchronous throw from the call itself.
-            var cancel = Task.Run(() =>
+            await Task.Run(() =>
             {
                 Logger.Log(LoggingLevel.Debug, "CancelAsync()");
 
                 throw new EFTException(EFTException.EFTErrorCode.ERROR_NOT_ALLOWED, "Cancel from POS is not supported on Valitor PEDs");
             });
-            await cancel;
         }
 
         /// <summary>
